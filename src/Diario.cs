@@ -721,8 +721,8 @@ namespace RalteNix
         }
 
         /// <summary>
-        /// Creates the recovery and reconciliation tables when absent. When user_version is 3 or
-        /// higher, it then rebuilds operacoes.
+        /// Creates the recovery and reconciliation tables when absent. When user_version is below
+        /// 3, it then rebuilds operacoes; from 3 on it returns.
         /// </summary>
         private void MigrarRecuperacao()
         {
@@ -732,7 +732,7 @@ namespace RalteNix
             // One row per reconciled item: variante is empty for an operation itself, or is the
             // body of a recovery variant. acao is 'descartada' or 'reenvio'.
             Q("CREATE TABLE IF NOT EXISTS conciliacoes_offline (id_operacao TEXT NOT NULL, variante TEXT NOT NULL, acao TEXT NOT NULL, quem TEXT, quando TEXT NOT NULL, motivo TEXT, PRIMARY KEY(id_operacao,variante))");
-            if (int.Parse(Q("PRAGMA user_version")[0][0]) < 3) return;
+            if (int.Parse(Q("PRAGMA user_version")[0][0]) >= 3) return;
             // The rebuilt table makes versions unique per device instead of across the whole
             // table.
             Q("CREATE TABLE operacoes_v3 (id_operacao TEXT PRIMARY KEY, dispositivo TEXT NOT NULL, versao INTEGER NOT NULL, tipo TEXT NOT NULL, corpo TEXT NOT NULL, estado TEXT NOT NULL CHECK (estado IN ('pendente','enviada','confirmada','conflito')), resposta TEXT, criado_em TEXT NOT NULL, atualizado_em TEXT NOT NULL, UNIQUE(dispositivo, versao))");
@@ -868,18 +868,27 @@ namespace RalteNix
         private void RegistrarPreservado(string pasta, string estado)
         { Q("INSERT OR REPLACE INTO local (chave, valor) VALUES (?, ?)", Preservado + pasta, estado); }
 
+        /// <summary>
+        /// The current user's SID, or the user name where the runtime gives no SID (Mono throws
+        /// NotImplementedException).
+        /// </summary>
+        internal static string Usuario()
+        {
+            try { using (var usuario = System.Security.Principal.WindowsIdentity.GetCurrent()) return usuario.User.Value; }
+            catch (NotImplementedException) { return Environment.UserName; }
+        }
+
         // O acesso à pasta extra fica separado por máquina e usuário.
         internal static string PastaDasCopiasExtras(string pasta)
         {
             // An empty folder path means no extra copies and yields an empty path.
             if (pasta.Length == 0) return "";
             using (var sha = System.Security.Cryptography.SHA256.Create())
-            using (var usuario = System.Security.Principal.WindowsIdentity.GetCurrent())
             {
                 // Hashes the machine name and the user's SID with SHA-256; the first 12 bytes in
                 // hex, 24 characters, name the subfolder, so each user on each machine gets a
                 // separate one.
-                var quem = System.Text.Encoding.UTF8.GetBytes(Environment.MachineName + ":" + usuario.User.Value);
+                var quem = System.Text.Encoding.UTF8.GetBytes(Environment.MachineName + ":" + Usuario());
                 return Path.Combine(pasta, "PRINOREN-" + BitConverter.ToString(sha.ComputeHash(quem), 0, 12).Replace("-", ""));
             }
         }

@@ -260,7 +260,7 @@ namespace RalteNix
             string arq = Path.Combine(dir, "offline", "prinoren-demo.db");
 
             // Caminho por loja + recusa de travessia.
-            Assert(Diario.Caminho("prinoren-demo").EndsWith("Prinoren\\offline\\prinoren-demo.db"), "caminho por loja");
+            Assert(Diario.Caminho("prinoren-demo").EndsWith(Path.Combine("Prinoren", "offline", "prinoren-demo.db")), "caminho por loja");
             // A store id holding a relative path segment must throw ArgumentException.
             bool travessia = false;
             try { Diario.Caminho("..\\x"); } catch (ArgumentException) { travessia = true; }

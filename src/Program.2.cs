@@ -27,7 +27,7 @@ namespace RalteNix
             bool vendaTeste = args.Length == 3 && args[0] == "--venda-teste";
             if (!vendaTeste && (args.Length > 1 || (args.Length == 1 && args[0] != "--bandeja"))) return 2;
             bool primeiro;
-            using (Mutex instancia = new Mutex(true, "Local\\RalteNix-" + WindowsIdentity.GetCurrent().User.Value, out primeiro))
+            using (Mutex instancia = new Mutex(true, "Local\\RalteNix-" + Diario.Usuario(), out primeiro))
             {
                 if (!primeiro)
                 {

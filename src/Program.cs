@@ -624,7 +624,7 @@ namespace RalteNix
             if (demo == null) return null;
             var cookie = await Painel.Cookies();
             if (cookie == null || !DemoVinculada) return null;
-            var rota = new Uri(new Uri("https://app.painel.example/admin/"), "/api/admin/pdv/conciliar-offline");
+            var rota = new Uri(new Uri("https://app.prinoren.example/admin/"), "/api/admin/pdv/conciliar-offline");
             var resultado = await Task.Run(() => ConsultarConciliacao(rota, cookie, corpo));
             if (resultado == null
                 || (resultado.Item1 != 400 && resultado.Item1 != 409 && Sinc.Classificar(resultado.Item1, resultado.Item2, false) != "confirmada"))
@@ -729,7 +729,7 @@ namespace RalteNix
                     var aviso = "";
                     // The backup runs first; a failure does not stop the cycle and is only
                     // appended to the status text at the end.
-                    try { d.Backup(caminho, false); }
+                    try { d.Backup(caminho, false, false); }
                     catch (Exception) { aviso = " O backup falhou. Confira a pasta e tente Fazer backup agora."; }
                     var demo = agent.Links.First(l => l.loja_id == "prinoren-demo");
                     var comCredencial = false;
@@ -749,7 +749,7 @@ namespace RalteNix
                         // The terminal credential is also used whenever this computer holds
                         // authority, even if a cookie exists.
                         var usarTerminal = comCredencial || autoridade > 0;
-                        var basePainel = new Uri(usarTerminal ? Agent.Endpoint(demo.endpoint) : "https://app.painel.example/admin/");
+                        var basePainel = new Uri(usarTerminal ? Agent.Endpoint(demo.endpoint) : "https://app.prinoren.example/admin/");
                         Uri rota;
                         var token = usarTerminal ? demo.credencial : null;
                         // A download is due when the credential type changed, the five-minute
@@ -796,7 +796,7 @@ namespace RalteNix
                                         // route when one exists.
                                         if (autoridade > 0 && d.LerCardapio().versao_autoridade != autoridade) d.GuardarAutoridade(chave, 0);
                                         if (checarConciliacao)
-                                            permissaoConciliacao = ConsultarConciliacao(new Uri(new Uri("https://app.painel.example/admin/"), "/api/admin/pdv/conciliar-offline"), cookie, null);
+                                            permissaoConciliacao = ConsultarConciliacao(new Uri(new Uri("https://app.prinoren.example/admin/"), "/api/admin/pdv/conciliar-offline"), cookie, null);
                                     }
                                     catch (System.Net.Http.HttpRequestException) { return "internet"; }
                                     catch (TaskCanceledException) { return "servidor"; }
