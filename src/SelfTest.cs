@@ -30,6 +30,9 @@ namespace RalteNix
                 Agente(Path.Combine(dir, "agente"));
                 Console.WriteLine("Agente: vínculo, código inválido, impressão, posse recusada, falha do spooler e revogação aprovados.");
                 passed++;
+                Paginas();
+                Console.WriteLine("Páginas embutidas: contingência preenchida e pedidos offline presentes.");
+                passed++;
                 Configuracao(Path.Combine(dir, "config.txt"));
                 Console.WriteLine("Configuração e endereço do painel: gravação, leitura e recusas aprovadas.");
                 passed++;
@@ -112,6 +115,15 @@ namespace RalteNix
             servidor.Responder = rota => new AgentReply { ok = true };
             agent.Unlink(demo);
             Assert(servidor.Pedidos.Last().StartsWith("/api/print/desvincular") && novo().Links.Single().loja_id == "loja-a", "desvincular a Demo revoga no servidor");
+        }
+
+        static void Paginas()
+        {
+            string html;
+            using (var leitor = new StreamReader(TelaOffline.Html("liberado"))) html = leitor.ReadToEnd();
+            Assert(!html.Contains("{{") && html.Contains("data-motivo=\"liberado\"") && html.Contains("data:image/webp;base64,UklGR"), "página de contingência completa");
+            foreach (var pagina in new[] { "novo-pedido-offline.html", "mesas-offline.html", "comanda-offline.html" })
+                Assert(typeof(SelfTest).Assembly.GetManifestResourceStream(pagina) != null, "página embutida: " + pagina);
         }
 
         static void Configuracao(string arquivo)
