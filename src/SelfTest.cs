@@ -34,7 +34,8 @@ namespace RalteNix
                 Console.WriteLine("Páginas embutidas: contingência preenchida e pedidos offline presentes.");
                 passed++;
                 Configuracao(Path.Combine(dir, "config.txt"));
-                Console.WriteLine("Configuração e endereço do painel: gravação, leitura e recusas aprovadas.");
+                Links();
+                Console.WriteLine("Configuração e endereço do painel: gravação, leitura, recusas e destinos aprovados.");
                 passed++;
                 Console.WriteLine("autoteste: " + passed + " passed, 0 failed");
                 return 0;
@@ -138,6 +139,27 @@ namespace RalteNix
             Assert(Agent.Endpoint("https://prinoren.test/") == "https://prinoren.test", "endereço HTTPS aceito");
             foreach (var endereco in new[] { "http://prinoren.test", "https://prinoren.test:8443", "https://prinoren.test/admin", "https://usuario@prinoren.test" })
                 Reject(() => Agent.Endpoint(endereco), "endereço recusado: " + endereco);
+        }
+
+        /// <summary>
+        /// The panel window's rules: what loads inside it, what goes to the browser, which
+        /// messages act and which frames load.
+        /// </summary>
+        static void Links()
+        {
+            Assert(PainelLinks.Para("https://app.prinoren.example/admin/") == PainelLinks.Destino.Painel
+                && PainelLinks.Para("https://app.prinoren.example:8443/admin/") == PainelLinks.Destino.Externo
+                && PainelLinks.Para("http://app.prinoren.example/") == PainelLinks.Destino.Externo
+                && PainelLinks.Para("https://app.prinoren.example.outro.test/") == PainelLinks.Destino.Externo
+                && PainelLinks.Para("javascript:alert(1)") == PainelLinks.Destino.Bloqueado
+                && PainelLinks.Para("file:///etc/passwd") == PainelLinks.Destino.Bloqueado
+                && PainelLinks.Para("não é endereço") == PainelLinks.Destino.Bloqueado, "destinos do painel");
+            Assert(PainelLinks.Mensagem("https://app.prinoren.example/admin/", "prinoren:impressora") == PainelLinks.Acao.Impressora
+                && PainelLinks.Mensagem("https://app.prinoren.example/admin/", "prinoren:offline") == PainelLinks.Acao.Offline
+                && PainelLinks.Mensagem("https://outro.test/", "prinoren:impressora") == PainelLinks.Acao.Nenhuma
+                && PainelLinks.Mensagem("https://app.prinoren.example/admin/", "prinoren:outra") == PainelLinks.Acao.Nenhuma, "mensagens só do painel");
+            Assert(PainelLinks.Quadro("about:blank") && PainelLinks.Quadro("https://app.prinoren.example/x")
+                && !PainelLinks.Quadro("https://outro.test/") && !PainelLinks.Quadro("data:text/html,x"), "quadros permitidos");
         }
 
         static void Assert(bool condition, string name)
