@@ -885,7 +885,7 @@ namespace RalteNix
             if (pasta.Length == 0) return "";
             using (var sha = System.Security.Cryptography.SHA256.Create())
             {
-                // Hashes the machine name and the user's SID with SHA-256; the first 12 bytes in
+                // Hashes the machine name and the user (Usuario) with SHA-256; the first 12 bytes in
                 // hex, 24 characters, name the subfolder, so each user on each machine gets a
                 // separate one.
                 var quem = System.Text.Encoding.UTF8.GetBytes(Environment.MachineName + ":" + Usuario());
