@@ -34,6 +34,11 @@ sincronizadas = []  # {id_operacao, resultado}
 autoridade = {"versao": 0}
 
 
+def cardapio():
+    with open(CARDAPIO, encoding="utf-8") as arquivo:
+        return json.load(arquivo)
+
+
 def compacto(dados):
     return json.dumps(dados, ensure_ascii=False, separators=(",", ":"))
 
@@ -75,11 +80,10 @@ class Servidor(BaseHTTPRequestHandler):
                     return self.responder(401, {"ok": False, "erro": "Credencial inválida."})
                 if registro["loja"] != DEMO:
                     return self.responder(403, {"ok": False, "erro": "Só a loja Demo tem contingência."})
-                with open(CARDAPIO, encoding="utf-8") as arquivo:
-                    cardapio = json.load(arquivo)
-                cardapio.update(ok=True, loja_id=DEMO, versao_autoridade=autoridade["versao"],
-                                valido_ate=(datetime.now(timezone.utc) + timedelta(days=1)).isoformat())
-                return self.responder(200, cardapio)
+                menu = cardapio()
+                menu.update(ok=True, loja_id=DEMO, versao_autoridade=autoridade["versao"],
+                            valido_ate=(datetime.now(timezone.utc) + timedelta(days=1)).isoformat())
+                return self.responder(200, menu)
             self.responder(404, {"ok": False, "erro": "Rota desconhecida."})
 
     def do_POST(self):
@@ -171,8 +175,7 @@ class Servidor(BaseHTTPRequestHandler):
     @staticmethod
     def pagamento_confere(corpo):
         """A counter sale's single payment must equal its items at the menu's prices."""
-        with open(CARDAPIO, encoding="utf-8") as arquivo:
-            precos = {p["id"]: p["preco_centavos"] for p in json.load(arquivo)["produtos"]}
+        precos = {p["id"]: p["preco_centavos"] for p in cardapio()["produtos"]}
         try:
             total = sum(precos[i["produto_id"]] * int(i["quantidade"]) for i in corpo.get("itens") or [])
             pagamentos = corpo.get("pagamentos") or []
