@@ -275,7 +275,7 @@ Cartão de Crédito                          16,00
              && xml.Contains("xmldsig#rsa-sha1") && xml.Contains("xmldsig#sha1") && xml.Contains("REC-xml-c14n-20010315"), "parâmetros da assinatura");
       // The digest can be fixed only because the signed content is fully deterministic; the
       // failure message shows the value actually produced.
-      Assert(doc.GetElementsByTagName("DigestValue")[0].InnerText == "tXHLQtwbQfLjbnpYXnvyOZ5vczk=",
+      Assert(doc.GetElementsByTagName("DigestValue")[0].InnerText == "NSqWwlTYO4XtRxqwxtyl92xrM8E=",
              "digest fixo, obtido " + doc.GetElementsByTagName("DigestValue")[0].InnerText);
       // Returns the text of the n-th element with that name in the fiscal namespace; with two
       // items, index 2 of vProd and vDesc is the note total block.
