@@ -191,8 +191,9 @@ namespace RalteNix
                 core.NavigationCompleted += (sender, e) =>
                 {
                     // Cancelled navigations, such as one replaced by a newer Navigate call, are
-                    // not counted as failures.
-                    if (IsDisposed || e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return;
+                    // not counted as failures; a cancelled retry lets the next one start.
+                    if (IsDisposed) return;
+                    if (e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) { tentando = false; return; }
 
                     // A própria página local carregou: nada a fazer enquanto não
                     // há uma tentativa em curso.

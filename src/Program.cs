@@ -560,7 +560,7 @@ namespace RalteNix
         /// </summary>
         void AbrirSuporteOffline()
         {
-            if (!DemoVinculada || vendaOffline != null)
+            if (!DemoVinculada || vendaOffline != null || novoPedidoOffline != null)
                 return;
             EventHandler carregar = null;
             var janela = new VendaOfflineForm(
