@@ -80,8 +80,8 @@ internal sealed class VendaOfflineForm : JanelaPrinoren {
       // last send time when v[2] parses, shown in local time in pt-BR short format.
       vias.SelectedIndexChanged+=(s,e)=>{reimprimirVia.Enabled=vias.SelectedIndex>=0;string[] v=reimprimirVia.Enabled?listaVias[vias.SelectedIndex]:null;detalheVia.Text=v==null?"":(v[3]??"");DateTimeOffset envio;if(v!=null&&DateTimeOffset.TryParse(v[2],out envio))detalheVia.Text+=(detalheVia.Text.Length==0?"":" ")+"Último envio: "+envio.ToLocalTime().ToString("g",Brasil);};
       // podeRecuperar, when given, is checked again after the modal confirmation, because the state
-      // can change while the dialog is open. Passing either check does not set EmRecuperacao during the
-      // awaited reprint.
+      // can change while the dialog is open. Passing either check does not set EmRecuperacao during
+      // the awaited reprint.
       reimprimirVia.Click+=async(s,e)=>{if(vias.SelectedIndex<0)return;if(EmRecuperacao||podeRecuperar!=null&&!podeRecuperar()){resultado.Text="Aguarde a operação em andamento.";return;}string id=listaVias[vias.SelectedIndex][0];if(!Confirmar("Confira se a via OFFLINE "+Diario.CodigoVia(id)+" já saiu na impressora ou se está na fila do Windows antes de reimprimir. Reimprimir agora?")||podeRecuperar!=null&&!podeRecuperar())return;await reimprimir(id);};}
     if(podeRecuperar!=null){FlowLayoutPanel menu=new FlowLayoutPanel {AutoSize=true,MaximumSize=new Size(530,0)};
       string arquivo=Diario.Caminho("prinoren-demo");
