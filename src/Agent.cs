@@ -110,9 +110,7 @@ namespace RalteNix
         public string credencial;
         public string loja_id;
         public PrintJob trabalho;
-
-        string loja_nomeField;
-        public string loja_nome { get { return loja_nomeField; } set { loja_nomeField = value; } }
+        public string loja_nome { get; set; }
     }
 
     internal sealed class Agent
@@ -142,15 +140,15 @@ namespace RalteNix
                 : ProtectedData.Unprotect(bytes, null, DataProtectionScope.CurrentUser));
             links = new List<ShopLink>();
             if (!File.Exists(path)) return;
-            string protegido = Encoding.UTF8.GetString(crypt(File.ReadAllBytes(path), false));
+            string plano = Encoding.UTF8.GetString(crypt(File.ReadAllBytes(path), false));
             var serializer = StateSerializer();
-            var state = serializer.Deserialize<AgentState>(protegido);
+            var state = serializer.Deserialize<AgentState>(plano);
             if (state == null) throw new InvalidDataException("Fila protegida inválida.");
             bool alterado = state.vinculos == null;
             if (alterado)
             {
                 // Compatibilidade com a fila anterior: um único vínculo antes das várias lojas.
-                var antigo = serializer.Deserialize<ShopLink>(protegido);
+                var antigo = serializer.Deserialize<ShopLink>(plano);
                 if (!string.IsNullOrEmpty(antigo.credencial)) { antigo.SetSettings(defaults); links.Add(antigo); }
             }
             else links = state.vinculos;
