@@ -430,8 +430,8 @@ namespace RalteNix
             // Worked case: products 10.00, discount 1.00, freight 0.50 and no other charge give
             // 9.50, so calc.final must be 950 and calc.produtos 1000; the memory holds cents and
             // all five comparisons must match exactly.
-            decimal final_ = totalProd - totalDesc + totalFrete + totalOutro;
-            if (final_ * 100 != Dec(S(calc, "final")) || totalProd * 100 != Dec(S(calc, "produtos")) ||
+            decimal totalFinal = totalProd - totalDesc + totalFrete + totalOutro;
+            if (totalFinal * 100 != Dec(S(calc, "final")) || totalProd * 100 != Dec(S(calc, "produtos")) ||
                 totalDesc * 100 != Dec(S(calc, "desconto")) ||
                 totalFrete * 100 != Dec(S(calc, "frete")) ||
                 totalOutro * 100 != Dec(S(calc, "acrescimo")))
@@ -450,7 +450,7 @@ namespace RalteNix
                 "vIPIDevol", "0.00", "vPIS", "0.00", "vCOFINS", "0.00", "vOutro", F2(totalOutro)
             };
             for (int j = 0; j < campos.Length; j += 2) E(total, campos[j], campos[j + 1]);
-            E(total, "vNF", F2(final_));
+            E(total, "vNF", F2(totalFinal));
 
             E(E(infNFe, "transp", null), "modFrete", "9");
             var pag = E(infNFe, "pag", null);
@@ -478,7 +478,7 @@ namespace RalteNix
             // Example: total 9.50 paid with 10.00 of tipo 01 gives change 0.50, allowed; the same
             // total paid only with 20.00 of tipo 03 gives 10.50 of change against 0 received and
             // is rejected; underpayment makes troco negative and is rejected too.
-            decimal troco = pagoTotal - final_;
+            decimal troco = pagoTotal - totalFinal;
             if (troco < 0 || troco > recebido) throw new ArgumentException(
                 "Pagamentos não fecham com o total.");
             if (troco > 0) E(pag, "vTroco", F2(troco));
@@ -487,7 +487,7 @@ namespace RalteNix
             // decimals, tpRespaldo and protRespaldo, joined by '|'; Danfe later looks for "?p=" +
             // key + "|3|" in the final URL.
             string conteudo = chave + "|3|2|" + dhEmi.Substring(8, 2) + "|" +
-                F2(final_) + "|" + tpRespaldo + "|" + protRespaldo;
+                F2(totalFinal) + "|" + tpRespaldo + "|" + protRespaldo;
             var infSupl = E(nfe, "infNFeSupl", null);
             // The URL may hold neither '?' nor '|', so "?p=" marks the only query start and the
             // last '|' separates the Base64 signature read by ConferirQr.
@@ -821,17 +821,17 @@ namespace RalteNix
                     V(d, "n:prod/n:uCom") + " x " + br(V(d, "n:prod/n:vUnCom")),
                     br(V(d, "n:prod/n:vProd")));
             }
-            XmlNode t2 = inf.SelectSingleNode("n:total/n:ICMSTot", ns);
+            XmlNode icmsTot = inf.SelectSingleNode("n:total/n:ICMSTot", ns);
             // Freight, insurance and other charges are summed as Acréscimos; the amount-to-pay
             // line appears only when there is an addition or a discount.
-            decimal acr = Dec(V(t2, "n:vFrete")) + Dec(V(t2, "n:vSeg")) + Dec(V(t2, "n:vOutro"));
-            decimal desc = Dec(V(t2, "n:vDesc"));
+            decimal acr = Dec(V(icmsTot, "n:vFrete")) + Dec(V(icmsTot, "n:vSeg")) + Dec(V(icmsTot, "n:vOutro"));
+            decimal desc = Dec(V(icmsTot, "n:vDesc"));
             L(sep);
             dupla("Qtde. total de itens", dets.Count.ToString(Inv));
-            dupla("Valor total R$", br(V(t2, "n:vProd")));
+            dupla("Valor total R$", br(V(icmsTot, "n:vProd")));
             if (acr > 0) dupla("Acréscimos R$", acr.ToString("#,##0.00", Br));
             if (desc > 0) dupla("Desconto R$", desc.ToString("#,##0.00", Br));
-            if (acr > 0 || desc > 0) dupla("Valor a pagar R$", br(V(t2, "n:vNF")));
+            if (acr > 0 || desc > 0) dupla("Valor a pagar R$", br(V(icmsTot, "n:vNF")));
             dupla("FORMA DE PAGAMENTO", "VALOR PAGO R$");
             foreach (XmlNode p in inf.SelectNodes("n:pag/n:detPag", ns))
             {
