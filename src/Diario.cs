@@ -982,10 +982,10 @@ namespace RalteNix
                     6, IntPtr.Zero);
                 try {
                     if (r != 0) throw new IOException("Não foi possível criar a cópia do banco.");
-                    byte[] namePtr = Encoding.ASCII.GetBytes("main" + (char)0);
+                    byte[] banco = Encoding.ASCII.GetBytes("main" + (char)0);
                     // SQLite's online backup API copies the main schema from this connection into
                     // the snapshot file.
-                    nint bk = Sqlite.sqlite3_backup_init(copia, namePtr, db, namePtr);
+                    nint bk = Sqlite.sqlite3_backup_init(copia, banco, db, banco);
                     if (bk == IntPtr.Zero) throw new IOException("Não foi possível iniciar a cópia do banco.");
                     // -1 copies all pages in one step, and SQLITE_DONE (101) means the copy is
                     // complete. A finish error replaces the step result, so a failed finish is
@@ -1145,12 +1145,12 @@ namespace RalteNix
         {
             string dispositivoOrigem = Q("PRAGMA table_info(operacoes)").All(c => c[1] != "dispositivo")
                 ? "(SELECT valor FROM local WHERE chave='dispositivo')" : "dispositivo";
-            bool hasC = Q("SELECT 1 FROM sqlite_master WHERE name='conciliacoes_offline' AND type='table'").Count > 0;
+            bool temConciliacoes = Q("SELECT 1 FROM sqlite_master WHERE name='conciliacoes_offline' AND type='table'").Count > 0;
             var sql = "SELECT id_operacao, " + dispositivoOrigem + ", versao, corpo, estado, criado_em FROM operacoes WHERE " + Pendencias;
-            if (hasC) sql += " AND NOT EXISTS (SELECT 1 FROM conciliacoes_offline c WHERE c.id_operacao=operacoes.id_operacao AND c.variante='')";
+            if (temConciliacoes) sql += " AND NOT EXISTS (SELECT 1 FROM conciliacoes_offline c WHERE c.id_operacao=operacoes.id_operacao AND c.variante='')";
             // Recovery variants travel as conflito rows, so the receiving database flags them too.
             if (Q("SELECT 1 FROM sqlite_master WHERE name='conflitos_recuperacao' AND type='table'").Count > 0)
-            { sql += " UNION ALL SELECT id_operacao, dispositivo, versao, corpo, 'conflito', criado_em FROM conflitos_recuperacao"; if (hasC) sql += " WHERE NOT EXISTS (SELECT 1 FROM conciliacoes_offline c WHERE c.id_operacao=conflitos_recuperacao.id_operacao AND c.variante=conflitos_recuperacao.corpo)"; }
+            { sql += " UNION ALL SELECT id_operacao, dispositivo, versao, corpo, 'conflito', criado_em FROM conflitos_recuperacao"; if (temConciliacoes) sql += " WHERE NOT EXISTS (SELECT 1 FROM conciliacoes_offline c WHERE c.id_operacao=conflitos_recuperacao.id_operacao AND c.variante=conflitos_recuperacao.corpo)"; }
             return Q(sql + " ORDER BY 2, 3");
         }
         /// <summary>
