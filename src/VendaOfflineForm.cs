@@ -68,13 +68,13 @@ internal sealed class VendaOfflineForm : JanelaPrinoren {
     // AtualizarAcoesConflito runs at the end so the buttons start disabled until
     // AtualizarConflitos grants permission.
     if(conciliar!=null){string arquivo=Diario.Caminho("prinoren-demo");
-      Action<object,EventArgs> atualizarAcoes=(remetente,args)=>AtualizarAcoesConflito();conflitos.SelectedIndexChanged+=new EventHandler(atualizarAcoes);
+      conflitos.SelectedIndexChanged+=(remetente,args)=>AtualizarAcoesConflito();
       detalhes.Click+=(s,args)=>{if(ConflitoSelecionado!=null)DetalhesConflito(ConflitoSelecionado);};
       reenviar.Click+=async(s,args)=>await Conciliar(arquivo,conciliar,salva,"conferir");
       descartar.Click+=async(s,args)=>await Conciliar(arquivo,conciliar,salva,"descartar");
       exportar.Click+=async(s,args)=>await Conciliar(arquivo,conciliar,salva,"exportar");
-      System.Windows.Forms.FlowLayoutPanel conflitoActions=new System.Windows.Forms.FlowLayoutPanel {AutoSize=true,MaximumSize=new Size(530,0)};
-      table.Controls.Add(new Label {Text="Conflitos",AutoSize=true,Margin=new Padding(3,14,3,0)});table.Controls.Add(conflitos);table.Controls.Add(motivoConflito);table.Controls.Add(acessoConflito);conflitoActions.Controls.AddRange(new Control[]{detalhes,reenviar,descartar,exportar});table.Controls.Add(conflitoActions);AtualizarAcoesConflito();}
+      FlowLayoutPanel acoesConflito=new FlowLayoutPanel {AutoSize=true,MaximumSize=new Size(530,0)};
+      table.Controls.Add(new Label {Text="Conflitos",AutoSize=true,Margin=new Padding(3,14,3,0)});table.Controls.Add(conflitos);table.Controls.Add(motivoConflito);table.Controls.Add(acessoConflito);acoesConflito.Controls.AddRange(new Control[]{detalhes,reenviar,descartar,exportar});table.Controls.Add(acoesConflito);AtualizarAcoesConflito();}
     if(reimprimir!=null){table.Controls.Add(new Label {Text="V&ias offline",AutoSize=true});table.Controls.Add(vias);table.Controls.Add(detalheVia);table.Controls.Add(reimprimirVia);
       // Enables reprint only when an entry is selected. The detail label combines v[3] with the
       // last send time when v[2] parses, shown in local time in pt-BR short format.
@@ -154,14 +154,14 @@ internal sealed class VendaOfflineForm : JanelaPrinoren {
   private async System.Threading.Tasks.Task Conciliar(string arquivo,Func<string,System.Threading.Tasks.Task<Tuple<int,string>>> enviar,Action salva,string acao){if(!podeConciliar||EmRecuperacao)return;ConflitoOffline selecionado=ConflitoSelecionado;if((acao!="exportar")&&selecionado==null)return;EmRecuperacao=true;AtualizarAcoesConflito();bool confirmada=false;
       // totalAnterior starts from the local total and is replaced by the revision's earlier total
       // for revised sales.
-      try{var web=new System.Web.Script.Serialization.JavaScriptSerializer();string enviado=null;int totalAnterior=selecionado==null?0:selecionado.Total;
+      try{var json=new System.Web.Script.Serialization.JavaScriptSerializer();string enviado=null;int totalAnterior=selecionado==null?0:selecionado.Total;
         // A cancelled reason dialog returns inside the try, so the finally still clears
         // EmRecuperacao.
-        if(acao=="descartar"){string justificativa=Justificativa();if(justificativa==null)return;enviado=web.Serialize(new {acao,id_operacao=selecionado.Id,variante=selecionado.Chave,motivo=justificativa});}
+        if(acao=="descartar"){string justificativa=Justificativa();if(justificativa==null)return;enviado=json.Serialize(new {acao,id_operacao=selecionado.Id,variante=selecionado.Chave,motivo=justificativa});}
         // For a sale that was already revised offline, the payload carries the revision's origem
         // id and anterior total instead of the sale's own id and total, so the server compares
         // against the first version.
-        if(acao=="conferir"){if(!selecionado.PodeReenviar)return;object raw;Dictionary<string,object> revisao=selecionado.Venda.TryGetValue("revisao_offline",out raw)?raw as Dictionary<string,object>:null;enviado=web.Serialize(new {acao,id_operacao=revisao==null?(object)selecionado.Id:revisao["origem"],total_local_centavos=selecionado.Total,itens=selecionado.Venda["itens"],pagamentos=selecionado.Venda["pagamentos"],total_original_centavos=revisao==null?(object)selecionado.Total:revisao["anterior"]});if(revisao!=null)totalAnterior=Convert.ToInt32(revisao["anterior"]);}
+        if(acao=="conferir"){if(!selecionado.PodeReenviar)return;object raw;Dictionary<string,object> revisao=selecionado.Venda.TryGetValue("revisao_offline",out raw)?raw as Dictionary<string,object>:null;enviado=json.Serialize(new {acao,id_operacao=revisao==null?(object)selecionado.Id:revisao["origem"],total_local_centavos=selecionado.Total,itens=selecionado.Venda["itens"],pagamentos=selecionado.Venda["pagamentos"],total_original_centavos=revisao==null?(object)selecionado.Total:revisao["anterior"]});if(revisao!=null)totalAnterior=Convert.ToInt32(revisao["anterior"]);}
         // Export passes a null payload. If the response is not classified as confirmed: a 400 or
         // 409 keeps permission and shows the server's "erro" text when present; any other status,
         // or no response, revokes permission until the next AtualizarConflitos call.
