@@ -76,15 +76,15 @@ sealed class NovoPedidoOfflineForm:JanelaPrinoren{
     var caminho=Diario.Caminho("prinoren-demo");
     using(var d=new Diario(caminho,false,false)){
      // A zero or negative authority stops the request with a message the page can show.
-     long autoridade_atual=autoridade(d);if(autoridade_atual<=0)throw new InvalidOperationException("Contingência indisponível. Confira a autorização e os dados da Demo.");
+     long autoridadeAtual=autoridade(d);if(autoridadeAtual<=0)throw new InvalidOperationException("Contingência indisponível. Confira a autorização e os dados da Demo.");
      estado=Estado(d);
      if(m.acao=="carregar"){var c=d.LerCardapio();dados=new{produtos=c.produtos,formas=c.formas};}
-     else if(m.acao=="api")dados=AtenderMesa(d,m.dados,autoridade_atual,out gravou);
+     else if(m.acao=="api")dados=AtenderMesa(d,m.dados,autoridadeAtual,out gravou);
      else{
       var venda=m.dados;
       // A counter sale is recorded with table 0 and no table action, and the reply shows its code
       // from Diario.CodigoVia.
-      var pedido=d.RegistrarVenda(Itens(venda),venda.forma,venda.retirada,0,null,autoridade_atual,null,0,null);gravou=true;dados=new{mensagem="Via OFFLINE "+Diario.CodigoVia(pedido)+"."};}
+      var pedido=d.RegistrarVenda(Itens(venda),venda.forma,venda.retirada,0,null,autoridadeAtual,null,0,null);gravou=true;dados=new{mensagem="Via OFFLINE "+Diario.CodigoVia(pedido)+"."};}
     // The status is read again after a write so the pending count includes it. A backup failure
     // only extends the status, because the write has already happened.
     if(gravou){rascunho=false;estado=Estado(d);try{d.Backup(caminho,false,true,null);}catch(Exception){estado+=" · O backup falhou. Confira as opções de recuperação.";}}
@@ -97,8 +97,8 @@ sealed class NovoPedidoOfflineForm:JanelaPrinoren{
  static Dictionary<ProdutoOffline,int> Itens(VendaLocal venda){
   // An order must have 1 to 60 items, each with a non-empty id and no id repeated (ordinal
   // compare); otherwise it is rejected with one message.
-  if(venda==null||venda.itens==null||venda.itens.Length<1||venda.itens.Length>60||venda.itens.Any(delegate(ItemLocal i){return i==null||String.IsNullOrEmpty(i.id);})||venda.itens.Select(delegate(ItemLocal i){return i.id;}).Distinct(StringComparer.Ordinal).Count()!=venda.itens.Length)throw new InvalidOperationException("Confira os itens do pedido.");
-  return venda.itens.ToDictionary(delegate(ItemLocal i){return new ProdutoOffline{id=i.id,preco_centavos=i.preco_centavos};},delegate(ItemLocal i){return i.quantidade;});}
+  if(venda==null||venda.itens==null||venda.itens.Length<1||venda.itens.Length>60||venda.itens.Any(i=>i==null||String.IsNullOrEmpty(i.id))||venda.itens.Select(i=>i.id).Distinct(StringComparer.Ordinal).Count()!=venda.itens.Length)throw new InvalidOperationException("Confira os itens do pedido.");
+  return venda.itens.ToDictionary(i=>new ProdutoOffline{id=i.id,preco_centavos=i.preco_centavos},i=>i.quantidade);}
  /// <summary>
  /// Emulates the online table API by method and route. gravou is set only after a RegistrarVenda
  /// call returns.
@@ -107,7 +107,7 @@ sealed class NovoPedidoOfflineForm:JanelaPrinoren{
   gravou=false;
   if(autoridade<=0||req==null)throw new InvalidOperationException("Contingência indisponível para mesas.");
   var cardapio=d.LerCardapio();var catalogo=cardapio.produtos_mesa??new ProdutoOffline[0];var vazio=new Dictionary<ProdutoOffline,int>();
-  if(req.metodo=="GET"&&req.rota=="/api/admin/pedidos/base")return new{produtos=catalogo.Select(delegate(ProdutoOffline p){return new{id=p.id,nome=p.nome,preco_centavos=p.preco_centavos,disponivel=true};}).ToArray()};
+  if(req.metodo=="GET"&&req.rota=="/api/admin/pedidos/base")return new{produtos=catalogo.Select(p=>new{id=p.id,nome=p.nome,preco_centavos=p.preco_centavos,disponivel=true}).ToArray()};
   // The table number must be between 1 and mesas_qtd, capped at 100. With mesas_qtd 12, "13" is
   // rejected.
   if(req.metodo=="POST"&&req.rota=="/api/admin/pdv/mesa/abrir"){int numero;if(!int.TryParse(req.mesa,out numero)||numero<1||numero>Math.Min(cardapio.mesas_qtd,100))throw new InvalidOperationException("Escolha uma mesa configurada.");
@@ -115,18 +115,18 @@ sealed class NovoPedidoOfflineForm:JanelaPrinoren{
   var abertas=d.MesasAbertas();
   // The table list joins the configured tables with any table still open, so an open table outside
   // the current count still appears. servico_bps 1000 shows as 10 (%).
-  if(req.metodo=="GET"&&req.rota=="/api/admin/pdv/mesas")return new{offline=true,podeEditar=true,servico_pct=(decimal)cardapio.servico_bps/100m,configurado=cardapio.mesas_qtd>0,mesas=Enumerable.Range(1,Math.Min(cardapio.mesas_qtd,100)).Union(abertas.Keys).OrderBy(delegate(int m){return m;}).Select(delegate(int m){return new{mesa=m.ToString(),comanda=abertas.ContainsKey(m)?Conta(d,m,abertas[m],catalogo,false):null};}).ToArray()};
+  if(req.metodo=="GET"&&req.rota=="/api/admin/pdv/mesas")return new{offline=true,podeEditar=true,servico_pct=(decimal)cardapio.servico_bps/100m,configurado=cardapio.mesas_qtd>0,mesas=Enumerable.Range(1,Math.Min(cardapio.mesas_qtd,100)).Union(abertas.Keys).OrderBy(m=>m).Select(m=>new{mesa=m.ToString(),comanda=abertas.ContainsKey(m)?Conta(d,m,abertas[m],catalogo,false):null}).ToArray()};
   const string rotaConta="/api/admin/pdv/pedido?id=";
   // For a GET detail the local id is taken from the query text after "id="; for every other call
   // it comes from req.id.
   string idMesa=req.metodo=="GET"&&req.rota!=null&&req.rota.StartsWith(rotaConta,StringComparison.Ordinal)?req.rota.Substring(rotaConta.Length):req.id;
   // The open table is found by its mesa_local_id. A default pair with a null Value means no match.
-  var mesa=abertas.FirstOrDefault(delegate(KeyValuePair<int,Dictionary<string,object>> m){return object.Equals(m.Value["mesa_local_id"],idMesa);});
+  var mesa=abertas.FirstOrDefault(m=>object.Equals(m.Value["mesa_local_id"],idMesa));
   if(mesa.Value==null)throw new InvalidOperationException("Conta local não encontrada. Volte para Mesas.");
   // Editing and cancelling are offered only when the table's dispositivo equals this journal's
   // Dispositivo.
   if(req.metodo=="GET"&&req.rota==rotaConta+idMesa){var conta=Conta(d,mesa.Key,mesa.Value,catalogo,true);bool propria=object.Equals(mesa.Value["dispositivo"],d.Dispositivo);
-   return new{offline=true,podeEditar=propria,podeCancelar=propria,pedido=conta,versao_mesa=mesa.Value["versao_mesa"],pago=0,pagamentos=new object[0],formas=cardapio.formas,ajustes=new{servico_pct=(decimal)Convert.ToInt32(mesa.Value["servico_bps"])/100m,servico_centavos=Convert.ToInt64(conta["total_centavos"])-Convert.ToInt64(conta["subtotal_centavos"])},hist=d.HistoricoMesa(idMesa).Select(delegate(string[] r){return new{para=r[0]=="mesa_abrir"?"Mesa aberta":"Itens lançados",quando=r[1]};}).ToArray()};}
+   return new{offline=true,podeEditar=propria,podeCancelar=propria,pedido=conta,versao_mesa=mesa.Value["versao_mesa"],pago=0,pagamentos=new object[0],formas=cardapio.formas,ajustes=new{servico_pct=(decimal)Convert.ToInt32(mesa.Value["servico_bps"])/100m,servico_centavos=Convert.ToInt64(conta["total_centavos"])-Convert.ToInt64(conta["subtotal_centavos"])},hist=d.HistoricoMesa(idMesa).Select(r=>new{para=r[0]=="mesa_abrir"?"Mesa aberta":"Itens lançados",quando=r[1]}).ToArray()};}
   // Writes need a table version of at least 1, which is passed to RegistrarVenda with the action.
   if(req.metodo!="POST"||req.versao_mesa<1)throw new InvalidOperationException("Ação indisponível offline.");
   string acao;
@@ -138,14 +138,14 @@ sealed class NovoPedidoOfflineForm:JanelaPrinoren{
  /// </summary>
  static Dictionary<string,object> Conta(Diario d,int mesa,Dictionary<string,object> dados,ProdutoOffline[] catalogo,bool detalhe){
   var id=(string)dados["mesa_local_id"];var hist=d.HistoricoMesa(id);var itens=new List<object>();int quantos=0;var json=new JavaScriptSerializer();
-  foreach(var h in hist.Where(delegate(string[] r){return r[0]=="mesa_itens";})){
+  foreach(var h in hist.Where(r=>r[0]=="mesa_itens")){
    // A record's itens_locais list is used in place of itens when present.
    var registro=json.Deserialize<Dictionary<string,object>>(h[2]);object lista;if(!registro.TryGetValue("itens_locais",out lista))lista=registro["itens"];
    foreach(Dictionary<string,object> item in (System.Collections.IEnumerable)lista){quantos++;if(!detalhe)continue;
     var produto=(string)item["produto_id"];object nome,preco;
     // Items saved without a name take the name from the current catalog, with a fixed label when
     // the product is gone.
-    if(!item.TryGetValue("nome",out nome)){var p=catalogo.FirstOrDefault(delegate(ProdutoOffline x){return x.id==produto;});nome=p==null?"Produto do cardápio anterior":p.nome;}
+    if(!item.TryGetValue("nome",out nome)){var p=catalogo.FirstOrDefault(x=>x.id==produto);nome=p==null?"Produto do cardápio anterior":p.nome;}
     item.TryGetValue("preco_centavos",out preco);
     itens.Add(new{nome=nome,preco_centavos=preco,quantidade=item["quantidade"],status="aguardando",lancado_em=h[1]});}}
   long subtotal=Convert.ToInt64(dados["subtotal_mesa"]);
