@@ -46,9 +46,9 @@ using(var rng=RandomNumberGenerator.Create())using(var a=Aes.Create()){
 var sal=new byte[16];rng.GetBytes(sal);var chaves=Chaves(codigo,sal);
 a.Key=chaves.Take(32).ToArray();a.GenerateIV();
 var texto=Encoding.UTF8.GetBytes(json);
-using(var entrar=a.CreateEncryptor())using(var mac=new HMACSHA256(chaves.Skip(32).ToArray())){
+using(var cifrador=a.CreateEncryptor())using(var mac=new HMACSHA256(chaves.Skip(32).ToArray())){
 var cabecalho=Cabecalho.Concat(sal).Concat(a.IV);
-var corpo=entrar.TransformFinalBlock(texto,0,texto.Length);
+var corpo=cifrador.TransformFinalBlock(texto,0,texto.Length);
 var proteger=cabecalho.Concat(corpo).ToArray();
 return proteger.Concat(mac.ComputeHash(proteger)).ToArray();
 }
@@ -73,8 +73,8 @@ var esperado=mac.ComputeHash(pacote,0,corpoFim);
 int diferenca=0;for(int i=0;i<esperado.Length;i++)diferenca|=esperado[i]^pacote[corpoFim+i];
 if(diferenca!=0)throw new CryptographicException("Código incorreto ou pacote alterado.");
 a.Key=chaves.Take(32).ToArray();a.IV=pacote.Skip(tamanhoCabecalho+16).Take(16).ToArray();
-using(var sair=a.CreateDecryptor())
-return Encoding.UTF8.GetString(sair.TransformFinalBlock(pacote,tamanhoCabecalho+32,corpoFim-tamanhoCabecalho-32));
+using(var decifrador=a.CreateDecryptor())
+return Encoding.UTF8.GetString(decifrador.TransformFinalBlock(pacote,tamanhoCabecalho+32,corpoFim-tamanhoCabecalho-32));
 }
 }
 }
@@ -134,8 +134,8 @@ internal static void Run(string dir,bool dpapi){
 
   // Undecodable content placed among the backups, which Restaurar must not choose.
   var falha=Path.Combine(backup,"prinoren-demo.db-99999999-invalida.dpapi");
-  var official=Encoding.UTF8.GetBytes("banco fictício corrompido");
-  File.WriteAllBytes(falha,protectBytes(official));
+  var corrompido=Encoding.UTF8.GetBytes("banco fictício corrompido");
+  File.WriteAllBytes(falha,protectBytes(corrompido));
   // The edited body is written after the backup, so the restore meets two bodies for one
   // operation.
   var publicada=corpoObservado.Replace("#1042","#1042 revisado");
@@ -170,14 +170,14 @@ internal static void Run(string dir,bool dpapi){
 
   var semBackup=Path.Combine(dir,"sem-backup","prinoren-demo.db");
   // Plain text under the database name makes opening fail.
-  Directory.CreateDirectory(Path.GetDirectoryName(semBackup)); File.WriteAllBytes(semBackup,official);
+  Directory.CreateDirectory(Path.GetDirectoryName(semBackup)); File.WriteAllBytes(semBackup,corrompido);
   bool bloqueou=false;
   try{ Diario d5=null; try{ d5=new Diario(semBackup,false,false);} finally{ if(d5!=null)d5.Dispose();}}catch(BancoOfflineCorrompido){bloqueou=true;}
   // Opening must move the damaged file into exactly one sibling folder named with a preservado-
   // suffix.
   var preservadoPasta=Directory.GetDirectories(Path.GetDirectoryName(semBackup),"prinoren-demo.db.preservado-*").Single();
   var preservadoArquivo=Path.Combine(preservadoPasta,Path.GetFileName(semBackup));
-  Assert(bloqueou&&!File.Exists(semBackup)&&File.ReadAllBytes(preservadoArquivo).SequenceEqual(official),"corrupção preservada byte a byte");
+  Assert(bloqueou&&!File.Exists(semBackup)&&File.ReadAllBytes(preservadoArquivo).SequenceEqual(corrompido),"corrupção preservada byte a byte");
   bloqueou=false;
   try{ Diario d6=null; try{ d6=new Diario(semBackup,false,false);} finally{ if(d6!=null)d6.Dispose();}}catch(BancoOfflineCorrompido){bloqueou=true;}
   Assert(bloqueou&&!File.Exists(semBackup),"a reabertura não cria banco vazio após corrupção");
@@ -196,7 +196,7 @@ internal static void Run(string dir,bool dpapi){
   Assert(bloqueou&&Diario.AvisoRecuperacao(semBackup).Contains(preservadoPasta),"falha de leitura informa a pasta e mantém o aviso");
   // Clears the warning while leaving the preserved bytes unchanged.
   Diario.RevisarPreservado(semBackup,preservadoPasta);
-  Assert(Diario.AvisoRecuperacao(semBackup)==""&&File.ReadAllBytes(preservadoArquivo).SequenceEqual(official),"descarte consciente só encerra o aviso");
+  Assert(Diario.AvisoRecuperacao(semBackup)==""&&File.ReadAllBytes(preservadoArquivo).SequenceEqual(corrompido),"descarte consciente só encerra o aviso");
   // Creates a readable preserved folder beside the database and fills it with the package's two
   // operations.
   var extraPasta=semBackup+".preservado-teste"; Directory.CreateDirectory(extraPasta);
@@ -235,10 +235,10 @@ internal static void Run(string dir,bool dpapi){
     string jsonComLimite=PacoteOffline.Decifrar(pacote,codigo).Replace("Venda de teste offline (#1042)",new string('x',501));
     bool tamanhoInvalido=false; try{ d.Importar(PacoteOffline.Cifrar(jsonComLimite,codigo),codigo); }catch(InvalidDataException){ tamanhoInvalido=true; }
     Assert(tamanhoInvalido&&d.Aguardando()==3,"observações acima do limite são recusadas");
-    var falhaAssimetrica=d.AEnviar().Single(o=>o.id==id);
+    var importada=d.AEnviar().Single(o=>o.id==id);
     // The imported sale keeps version 1 and the observed body, and only the imported conflicted
     // sale counts as a conflict.
-    Assert(falhaAssimetrica.versao==1&&falhaAssimetrica.corpo==corpoObservado&&d.Aguardando()==3&&d.Contar("conflito")==1,"outra máquina preserva versão e corpo mesmo com versão 1 local");
+    Assert(importada.versao==1&&importada.corpo==corpoObservado&&d.Aguardando()==3&&d.Contar("conflito")==1,"outra máquina preserva versão e corpo mesmo com versão 1 local");
   }finally{if(d!=null)d.Dispose();}
   Console.WriteLine("Recuperação offline ("+(dpapi?"DPAPI real":"protetor simulado")+"): restauração com pendências, conflitos, banco novo, aviso, observações e quick_check aprovados.");
 }
