@@ -562,7 +562,6 @@ namespace RalteNix
         {
             if (!DemoVinculada || vendaOffline != null || novoPedidoOffline != null)
                 return;
-            EventHandler carregar = null;
             var janela = new VendaOfflineForm(
                 async () => await SincronizarOffline(),
                 () => DemoVinculada && !sincronizando,
@@ -573,7 +572,7 @@ namespace RalteNix
                 vendaOffline = janela;
                 // Shows the journal state at once, then forces a menu download so the
                 // reconciliation permission is checked while this window is open.
-                janela.Shown += carregar = async delegate
+                janela.Shown += async delegate
                 {
                     try
                     {
@@ -705,8 +704,7 @@ namespace RalteNix
         /// </summary>
         async Task SincronizarOffline(string reimprimir = null)
         {
-            var nomeBanco = "prinoren-demo";
-            var caminho = Diario.Caminho(nomeBanco);
+            var caminho = Diario.Caminho("prinoren-demo");
             if (sincronizando || busy || preparandoOffline || !DemoVinculada || (vendaOffline != null && vendaOffline.EmRecuperacao))
                 return;
             sincronizando = true;
