@@ -115,7 +115,7 @@ sealed class NovoPedidoOfflineForm:JanelaPrinoren{
   var abertas=d.MesasAbertas();
   // The table list joins the configured tables with any table still open, so an open table outside
   // the current count still appears. servico_bps 1000 shows as 10 (%).
-  if(req.metodo=="GET"&&req.rota=="/api/admin/pdv/mesas")return new{offline=true,podeEditar=true,servico_pct=(decimal)cardapio.servico_bps/100m,configurado=cardapio.mesas_qtd>0,mesas=Enumerable.Range(1,Math.Min(cardapio.mesas_qtd,100)).Union(abertas.Keys).OrderBy(m=>m).Select(m=>new{mesa=m.ToString(),comanda=abertas.ContainsKey(m)?Conta(d,m,abertas[m],catalogo,false):null}).ToArray()};
+  if(req.metodo=="GET"&&req.rota=="/api/admin/pdv/mesas")return new{offline=true,podeEditar=true,servico_pct=cardapio.servico_bps/100m,configurado=cardapio.mesas_qtd>0,mesas=Enumerable.Range(1,Math.Min(cardapio.mesas_qtd,100)).Union(abertas.Keys).OrderBy(m=>m).Select(m=>new{mesa=m.ToString(),comanda=abertas.ContainsKey(m)?Conta(d,m,abertas[m],catalogo,false):null}).ToArray()};
   const string rotaConta="/api/admin/pdv/pedido?id=";
   // For a GET detail the local id is taken from the query text after "id="; for every other call
   // it comes from req.id.
@@ -126,7 +126,7 @@ sealed class NovoPedidoOfflineForm:JanelaPrinoren{
   // Editing and cancelling are offered only when the table's dispositivo equals this journal's
   // Dispositivo.
   if(req.metodo=="GET"&&req.rota==rotaConta+idMesa){var conta=Conta(d,mesa.Key,mesa.Value,catalogo,true);bool propria=object.Equals(mesa.Value["dispositivo"],d.Dispositivo);
-   return new{offline=true,podeEditar=propria,podeCancelar=propria,pedido=conta,versao_mesa=mesa.Value["versao_mesa"],pago=0,pagamentos=new object[0],formas=cardapio.formas,ajustes=new{servico_pct=(decimal)Convert.ToInt32(mesa.Value["servico_bps"])/100m,servico_centavos=Convert.ToInt64(conta["total_centavos"])-Convert.ToInt64(conta["subtotal_centavos"])},hist=d.HistoricoMesa(idMesa).Select(r=>new{para=r[0]=="mesa_abrir"?"Mesa aberta":"Itens lançados",quando=r[1]}).ToArray()};}
+   return new{offline=true,podeEditar=propria,podeCancelar=propria,pedido=conta,versao_mesa=mesa.Value["versao_mesa"],pago=0,pagamentos=new object[0],formas=cardapio.formas,ajustes=new{servico_pct=Convert.ToInt32(mesa.Value["servico_bps"])/100m,servico_centavos=Convert.ToInt64(conta["total_centavos"])-Convert.ToInt64(conta["subtotal_centavos"])},hist=d.HistoricoMesa(idMesa).Select(r=>new{para=r[0]=="mesa_abrir"?"Mesa aberta":"Itens lançados",quando=r[1]}).ToArray()};}
   // Writes need a table version of at least 1, which is passed to RegistrarVenda with the action.
   if(req.metodo!="POST"||req.versao_mesa<1)throw new InvalidOperationException("Ação indisponível offline.");
   string acao;
@@ -151,7 +151,7 @@ sealed class NovoPedidoOfflineForm:JanelaPrinoren{
   long subtotal=Convert.ToInt64(dados["subtotal_mesa"]);
   // The service is rounded away from zero: subtotal 1005 with servico_bps 1000 gives 100.5, then
   // 101, so the total is 1106. With no history, criado_em is the current UTC time.
-  return new Dictionary<string,object>{{"id",id},{"tipo","mesa"},{"mesa",mesa},{"numero",Diario.CodigoVia(id)},{"status_pagamento","pendente"},{"criado_em",hist.Count==0?DateTime.UtcNow.ToString("o"):hist[0][1]},{"subtotal_centavos",subtotal},{"total_centavos",subtotal+(long)Math.Round((decimal)subtotal*Convert.ToDecimal(dados["servico_bps"])/10000m,MidpointRounding.AwayFromZero)},{"itens",detalhe?(object)itens:quantos}};}
+  return new Dictionary<string,object>{{"id",id},{"tipo","mesa"},{"mesa",mesa},{"numero",Diario.CodigoVia(id)},{"status_pagamento","pendente"},{"criado_em",hist.Count==0?DateTime.UtcNow.ToString("o"):hist[0][1]},{"subtotal_centavos",subtotal},{"total_centavos",subtotal+(long)Math.Round(subtotal*Convert.ToDecimal(dados["servico_bps"])/10000m,MidpointRounding.AwayFromZero)},{"itens",detalhe?(object)itens:quantos}};}
  /// <summary>
  /// The status line counts entries in states pendente and enviada, and shows the menu validity in
  /// local time in pt-BR short format.
