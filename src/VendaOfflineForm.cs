@@ -216,9 +216,9 @@ internal sealed class VendaOfflineForm : JanelaPrinoren {
     // written.
     using(SaveFileDialog d=new SaveFileDialog {Filter="Pendências PRINOREN (*.prinoren)|*.prinoren",FileName="pendencias-demo.prinoren"}){if(d.ShowDialog(this)!=DialogResult.OK)return;string codigo=Guid.NewGuid().ToString("N");using(Diario banco=new Diario(arquivo,false,false))Diario.GravarArquivo(d.FileName,banco.Exportar(codigo));Codigo("Guarde este código separado do arquivo. Ele será pedido na importação.",codigo);resultado.Text="Pendências exportadas.";}}
   private void Importar(string arquivo,Action salva){if(!Confirmar("Importar pendências da Demo? As operações novas poderão ser enviadas ao servidor quando houver conexão."))return;
-    // Packages larger than 64 × 1024 × 1024 = 67,108,864 bytes are rejected before reading, and
+    // Packages larger than PacoteOffline.MaxBytes (64 MiB) are rejected before reading, and
     // the code is asked for before the size check.
-    using(OpenFileDialog d=new OpenFileDialog {Filter="Pendências PRINOREN (*.prinoren)|*.prinoren"}){if(d.ShowDialog(this)!=DialogResult.OK)return;string codigo=Codigo("Digite o código recebido de quem exportou o arquivo.",null);if(codigo==null)return;if(new FileInfo(d.FileName).Length>64L*1024*1024)throw new InvalidDataException("O pacote é grande demais.");using(Diario banco=new Diario(arquivo,false,false))resultado.Text=banco.Importar(File.ReadAllBytes(d.FileName),codigo)+" operação(ões) nova(s) importada(s).";BeginInvoke(salva);}}
+    using(OpenFileDialog d=new OpenFileDialog {Filter="Pendências PRINOREN (*.prinoren)|*.prinoren"}){if(d.ShowDialog(this)!=DialogResult.OK)return;string codigo=Codigo("Digite o código recebido de quem exportou o arquivo.",null);if(codigo==null)return;if(new FileInfo(d.FileName).Length>PacoteOffline.MaxBytes)throw new InvalidDataException("O pacote é grande demais.");using(Diario banco=new Diario(arquivo,false,false))resultado.Text=banco.Importar(File.ReadAllBytes(d.FileName),codigo)+" operação(ões) nova(s) importada(s).";BeginInvoke(salva);}}
   /// <summary>
   /// Has two modes: given a valor, it shows that text read-only with a Fechar button; given null,
   /// it takes masked input. Returns the field text on OK, or null when the dialog is closed.
